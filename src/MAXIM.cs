@@ -1,9 +1,11 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using BepInEx;
 using BepInEx.Configuration;
+using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 using Belvodex;
@@ -12,6 +14,73 @@ using Belvodex.Maxim;
 
 namespace Belvodex.Maxim
 {
+    [BepInPlugin(Guid, "Maxim Gun", "1.0.0")]
+    public class MaximPlugin : BaseUnityPlugin
+    {
+        public const string Guid = "belvodex.maxim";
+
+        public static ManualLogSource Log;
+        public static HotHost Host;
+
+        Harmony m_harmony;
+
+        void Awake()
+        {
+            Log = Logger;
+            Settings.Bind(Config);
+            m_harmony = new Harmony(Guid);
+            // The host exists before any patch can run, since the patches use it.
+            Host = new HotHost(Logger, m_harmony, Path.GetDirectoryName(Info.Location), Info.Metadata.Version.ToString());
+            m_harmony.PatchAll(typeof(MaximPlugin).Assembly);
+            Log.LogInfo("maxim gun " + Info.Metadata.Version + " loaded");
+        }
+
+        // Unloading takes the gun off the hammer and drops everything built for it.
+        void OnDestroy()
+        {
+            m_harmony.UnpatchAll(Guid);
+            Pieces.Unload();
+        }
+    }
+
+    public static class Settings
+    {
+        static ConfigEntry<int> roundsPerMinute;
+        static ConfigEntry<float> damage;
+        static ConfigEntry<bool> infiniteAmmo;
+        static ConfigEntry<string> gunCost;
+        static ConfigEntry<string> beltCost;
+
+        public static int RoundsPerMinute { get { return roundsPerMinute.Value; } }
+        public static float Damage { get { return damage.Value; } }
+        public static bool InfiniteAmmo { get { return infiniteAmmo.Value; } }
+        public static string GunCost { get { return gunCost.Value; } }
+        public static string BeltCost { get { return beltCost.Value; } }
+
+        public static void Bind(ConfigFile config)
+        {
+            roundsPerMinute = config.Bind("Gun", "RoundsPerMinute", 600, "Rounds fired a minute while the trigger is held");
+            damage = config.Bind("Gun", "Damage", 15f, "Damage of one round: pierce to creatures, plain damage to everything else");
+            infiniteAmmo = config.Bind("Gun", "InfiniteAmmo", false, "The gun fires without spending rounds");
+            gunCost = config.Bind("Cost", "GunCost", "Iron:20,Wood:10", "Cost of the gun at the forge, as Item:amount separated by commas");
+            beltCost = config.Bind("Cost", "BeltCost", "Bronze:1,LeatherScraps:2", "Cost of a belt of " + Ammo.Rounds + " rounds at the forge, as Item:amount separated by commas");
+        }
+
+        /// <summary>
+        /// Reads a list such as "Iron:20,Wood:10". An entry without a colon and a whole amount above
+        /// zero after it is skipped.
+        /// </summary>
+        public static IEnumerable<(string item, int amount)> Parse(string list)
+        {
+            foreach (string entry in list.Split(','))
+            {
+                string[] parts = entry.Split(':');
+                if (parts.Length == 2 && int.TryParse(parts[1].Trim(), out int amount) && amount > 0 && parts[0].Trim().Length > 0)
+                    yield return (parts[0].Trim(), amount);
+            }
+        }
+    }
+
     public static class Ammo
     {
         public const string Prefab = "bf_maxim_belt";
@@ -140,6 +209,18 @@ namespace Belvodex.Maxim
             }
             prefab = null;
             recipe = null;
+        }
+    }
+
+    [HarmonyPatch(typeof(ZNet), "Awake")]
+    static class OnRoutedRpc
+    {
+        /// <summary>
+        /// ZNet.Awake makes the routed rpc, so the give rpc is registered right after it.
+        /// </summary>
+        static void Postfix()
+        {
+            Ammo.RegisterGive();
         }
     }
 
