@@ -252,6 +252,7 @@ namespace Maxim.Tests
             Assert.Equal(Color.Lerp(new Color(1f, 0.55f, 0.10f, 0.95f), new Color(0.95f, 0.15f, 0.10f, 1f), 0.5f), World.HudPart<Image>("fill").color);
             w.Run(5f);
             Assert.Equal("250 rounds", World.HudPart<TMP_Text>("rounds").text);
+            Assert.Equal(Color.Lerp(new Color(0.75f, 0.75f, 0.75f, 0.9f), new Color(1f, 0.55f, 0.10f, 0.95f), gun.Heat / 600f), World.HudPart<Image>("fill").color);
 
             Assert.False(World.HudPart<Image>("fire").gameObject.activeSelf);
             Input.touchCount = 1;
