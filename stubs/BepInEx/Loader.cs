@@ -144,7 +144,8 @@ namespace BepInEx.Configuration
                 {
                     w.WriteLine("[" + section.Key + "]");
                     foreach (ConfigEntryBase e in section)
-                        w.WriteLine("\n# " + e.Description + "\n# Default value: " + e.Text(e.Default) + "\n" + e.Key + " = " + e.Text(e.Boxed) + "\n");
+                        w.WriteLine("\n# " + e.Description + "\n# Default value: " + e.Text(e.Default) + "\n" + e.Key + " = " + e.Text(e.Boxed));
+                    w.WriteLine();
                 }
         }
     }
