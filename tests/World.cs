@@ -99,6 +99,7 @@ namespace Maxim.Tests
         {
             Engine.Reset();
             Input.touchCount = 0;
+            Directory.Delete(Paths.ConfigPath, true);
         }
     }
 }

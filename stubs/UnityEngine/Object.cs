@@ -88,7 +88,7 @@ namespace UnityEngine
         static bool Serialized(Type t) => t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t)
             || t.IsArray && Serialized(t.GetElementType())
             || t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>) && Serialized(t.GetGenericArguments()[0])
-            || t.IsSerializable && t.Assembly != typeof(object).Assembly
+            || t.IsSerializable && !t.FullName.StartsWith("System.")
             || t.IsValueType && t.Assembly == typeof(Object).Assembly;
 
         static object Copy(object v, Dictionary<object, object> map)
@@ -96,7 +96,6 @@ namespace UnityEngine
             if (v == null || v is string || v.GetType().IsValueType) return v;
             if (map.TryGetValue(v, out object done)) return done;
             if (v is Object) return v;
-            object copy;
             if (v is Array a)
             {
                 Array n = Array.CreateInstance(a.GetType().GetElementType(), a.Length);
@@ -111,7 +110,7 @@ namespace UnityEngine
                 foreach (object x in list) n.Add(Copy(x, map));
                 return n;
             }
-            copy = Activator.CreateInstance(v.GetType(), true);
+            object copy = Activator.CreateInstance(v.GetType(), true);
             map[v] = copy;
             CopyFields(v, copy, map);
             return copy;
