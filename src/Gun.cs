@@ -436,8 +436,10 @@ public class Gun : MonoBehaviour, IDoodadController
 
     private void Leave()
     {
-        if (m_manned)
+        // The tail ends a burst, so it plays only when one was running, and once.
+        if (m_manned && m_wasFiring)
             StopSound();
+        m_wasFiring = false;
         m_manned = false;
         m_trigger = false;
         if (Manned == this)
