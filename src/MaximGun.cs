@@ -66,8 +66,13 @@ namespace Belvodex.Maxim {
 
         public static bool Ensure(IEnumerable<GameObject> vanilla) {
             // The gun is built only once; later calls reuse it until Unload clears the prefab.
-            if (prefab != null)
+            // A first call from the hammer has no round among its pieces, so a later call
+            // takes the hit effects that are still missing.
+            if (prefab != null) {
+                if (HitEffects == null)
+                    HitEffects = Bolt(vanilla.Where(go => go != null));
                 return true;
+            }
             // Names can repeat among the prefabs; grouping keeps the first of each name, so
             // ToDictionary does not throw on a duplicate.
             Dictionary<string, GameObject> pieces = vanilla
