@@ -756,7 +756,7 @@ public class Gun : MonoBehaviour, IDoodadController
         zdo.Set(PitchKey, pkg.ReadSingle());
         int spent = pkg.ReadInt();
         // Spent rounds are taken off the stored count, which never goes below zero.
-        zdo.Set("bf_maxim_rounds", Mathf.Max(0, zdo.GetInt("bf_maxim_rounds", 0) - spent));
+        zdo.Set(Feed.RoundsKey, Mathf.Max(0, zdo.GetInt(Feed.RoundsKey, 0) - spent));
         zdo.Set(HeatKey, pkg.ReadSingle());
         zdo.Set(HeatTimeKey, (long)(pkg.ReadDouble() * 1000.0));
         zdo.Set(JamKey, (long)(pkg.ReadDouble() * 1000.0));

@@ -267,7 +267,7 @@ namespace Belvodex.Maxim
             // The belt is removed before the owner confirms; the owner clamps to Most, so a race
             // between two loaders can lose rounds.
             m_nview.InvokeRPC(LoadRpc, Ammo.Rounds);
-            m_nview.InvokeRPC(ZNetView.Everybody, "bf_maxim_load_show");
+            m_nview.InvokeRPC(ZNetView.Everybody, Gun.LoadShowRpc);
             user.Message(MessageHud.MessageType.Center, string.Format("A belt of {0} rounds is in", Ammo.Rounds));
             return true;
         }

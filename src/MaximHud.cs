@@ -103,12 +103,12 @@ namespace Belvodex.Maxim
 
             float heat = m_gun.Heat;
             // The bar is full at 800 heat, so 400 heat fills 160 of the 320 px.
-            float fraction = Mathf.Clamp01(heat / 800f);
+            float fraction = Mathf.Clamp01(heat / Gun.JamAt);
             m_fill.sizeDelta = new Vector2(BarWidth * fraction, 12f);
             // Color.Lerp clamps its factor, so heat above 800 stays red.
-            m_fillImage.color = heat < 600f
-                ? Color.Lerp(Cool, Hot, heat / 600f)
-                : Color.Lerp(Hot, Red, (heat - 600f) / 200f);
+            m_fillImage.color = heat < Gun.BurnFrom
+                ? Color.Lerp(Cool, Hot, heat / Gun.BurnFrom)
+                : Color.Lerp(Hot, Red, (heat - Gun.BurnFrom) / 200f);
 
             float jam = m_gun.JamLeft;
             // A jam outranks the round count, and 0.2 s left shows as 1 s.

@@ -27,7 +27,7 @@ namespace Belvodex.Maxim
 
             // Belts are counted at 250 rounds each and rounded up, so 251 rounds reads 2 belts and
             // 0 rounds reads 0.
-            int belts = Mathf.CeilToInt((float)m_feed.Loaded / 250f);
+            int belts = Mathf.CeilToInt(m_feed.Loaded / (float)Ammo.Rounds);
             return Localization.instance.Localize(string.Format("Maxim gun, {0} rounds, {1} of {2} belts\n[<color=yellow><b>$KEY_Use</b></color>] Load a belt", m_feed.Loaded, belts, 4));
         }
 
