@@ -143,26 +143,26 @@ public class Gun : MonoBehaviour, IDoodadController
 
     private void Show()
     {
-        float e = Time.time - m_loadStart;
+        float elapsed = Time.time - m_loadStart;
         // Rounds already taken onto a seated gun keep the belt shown even if the feed reads empty.
         bool loaded = Loaded > 0 || (m_manned && m_rounds > 0);
         if (Loading)
         {
-            float pulled = Mathf.Clamp01(e / SlideSeconds);
+            float pulled = Mathf.Clamp01(elapsed / SlideSeconds);
             // The strip slides in by StripTravel over SlideSeconds, then the crank turns two full
             // turns.
             m_strip.localPosition = new Vector3(0.105f + StripTravel * (1f - Mathf.SmoothStep(0f, 1f, pulled)), 0.1f, -0.07f);
-            float turned = Mathf.Clamp01((e - SlideSeconds) / Spread);
+            float turned = Mathf.Clamp01((elapsed - SlideSeconds) / (TurnSeconds * 2f));
             m_crank.localRotation = Quaternion.Euler(-720f * Mathf.SmoothStep(0f, 1f, turned), 0f, 0f);
             // Two cocking sounds play, one per turn. m_cockCount keeps each from playing more than
             // once across frames.
-            for (int i = m_cockCount; i < 2 && e >= SlideSeconds + i * TurnSeconds + 0.2f; i++)
+            for (int i = m_cockCount; i < 2 && elapsed >= SlideSeconds + i * TurnSeconds + 0.2f; i++)
             {
                 m_mech.PlayOneShot(m_cockSound);
                 m_cockCount = i + 1;
             }
             // Loading ends here, and Loading turns false again.
-            if (e >= SlideSeconds + Spread)
+            if (elapsed >= SlideSeconds + TurnSeconds * 2f)
             {
                 m_loadStart = -1f;
                 m_crank.localRotation = Quaternion.identity;
