@@ -198,43 +198,43 @@ namespace Belvodex.Maxim {
                     new Vector3(0.42f, 0.32f, 1.04f) * Scale, Quaternion.identity)
                 .AddComponent<Handle>();
             // The grips of the gun and the feed slot of the belt.
-            GameObject exposed = Spot(barrel, "grips",
+            GameObject grips = Spot(barrel, "grips",
                 new Vector3(0f, 0.05f, -0.42f),
                 new Vector3(0.30f, 0.32f, 0.40f));
-            exposed.AddComponent<Grips>();
+            grips.AddComponent<Grips>();
             root.AddComponent<Feed>();
             Spot(barrel, "slot", new Vector3(0.16f, 0.10f, -0.07f),
                 new Vector3(0.16f, 0.16f, 0.17f)).AddComponent<Slot>();
             // The mechanism.
-            Gun gun_c = root.AddComponent<Gun>();
-            gun_c.m_swivel = swivel;
-            gun_c.m_barrel = barrel;
-            gun_c.m_grips = exposed.transform;
-            gun_c.m_muzzle = Point(barrel, "muzzle", new Vector3(0f, 0.07f, 0.565f));
+            Gun mechanism = root.AddComponent<Gun>();
+            mechanism.m_swivel = swivel;
+            mechanism.m_barrel = barrel;
+            mechanism.m_grips = grips.transform;
+            mechanism.m_muzzle = Point(barrel, "muzzle", new Vector3(0f, 0.07f, 0.565f));
             // The crank and the strip on the barrel, the belt box on
             // the swivel, turned around.
-            gun_c.m_crank = Inner(barrel, "maxim_crank",
+            mechanism.m_crank = Inner(barrel, "maxim_crank",
                 new Vector3(0.085f, 0.07f, -0.39f), Quaternion.identity,
                 materials);
-            gun_c.m_strip = Inner(barrel, "maxim_strip",
+            mechanism.m_strip = Inner(barrel, "maxim_strip",
                 new Vector3(0.105f, 0.10f, -0.07f), Quaternion.identity,
                 materials);
             // The swivel part is scaled by Scale, so -Swivel.y / Scale = -0.33 in its local space
             // brings the belt box back down to the height of the root. The seat below uses the
             // same offset.
-            gun_c.m_box = Inner(swivel, "maxim_belt",
+            mechanism.m_box = Inner(swivel, "maxim_belt",
                 new Vector3(0.24f, -Swivel.y / Scale, -0.07f),
                 Quaternion.Euler(0f, 180f, 0f), materials);
-            gun_c.m_strip.gameObject.SetActive(false);
-            gun_c.m_box.gameObject.SetActive(false);
-            gun_c.m_seat = Point(swivel, "stand",
+            mechanism.m_strip.gameObject.SetActive(false);
+            mechanism.m_box.gameObject.SetActive(false);
+            mechanism.m_seat = Point(swivel, "stand",
                 new Vector3(0f, -Swivel.y / Scale, -0.7683333f));
-            gun_c.m_flash = Lamp(gun_c.m_muzzle,
+            mechanism.m_flash = Lamp(mechanism.m_muzzle,
                 new Color(1f, 0.75f, 0.40f), 6f, 4f);
             // The glow of the barrel near its front end.
-            gun_c.m_glow = Lamp(Point(barrel, "glow", new Vector3(0f, 0.07f, 0.49f)),
+            mechanism.m_glow = Lamp(Point(barrel, "glow", new Vector3(0f, 0.07f, 0.49f)),
                 new Color(1f, 0.25f, 0.05f), 3f, 0f);
-            gun_c.m_steam = Steam(smelter, Point(barrel, "steam",
+            mechanism.m_steam = Steam(smelter, Point(barrel, "steam",
                 new Vector3(0f, 0.14f, 0.44f)));
             TracerMaterial = Tracer(new Color(4f, 1.5f, 0.35f, 1f));
             TracerCoreMaterial = Tracer(new Color(9f, 7f, 4f, 1f));
@@ -245,15 +245,15 @@ namespace Belvodex.Maxim {
                     .FirstOrDefault(z => z != null)?.GetComponent<AudioSource>()
                 : null;
             AudioClip shot = Sounds.Load("shot");
-            gun_c.m_voices = Enumerable.Range(0, 4)
+            mechanism.m_voices = Enumerable.Range(0, 4)
                 .Select(_ => Speaker(root, shot, false, cartSound)).ToArray();
             // The shot voices, the tail and the mechanism are all extra AudioSources on the root.
-            gun_c.m_tail = Speaker(root, Sounds.Load("tail"), false, cartSound);
-            gun_c.m_mech = Speaker(root, null, false, cartSound);
+            mechanism.m_tail = Speaker(root, Sounds.Load("tail"), false, cartSound);
+            mechanism.m_mech = Speaker(root, null, false, cartSound);
             // The mechanism sound carries 30 metres, against 120 for the shots.
-            gun_c.m_mech.maxDistance = 30f;
-            gun_c.m_beltSound = Sounds.Load("belt");
-            gun_c.m_cockSound = Sounds.Load("cock");
+            mechanism.m_mech.maxDistance = 30f;
+            mechanism.m_beltSound = Sounds.Load("belt");
+            mechanism.m_cockSound = Sounds.Load("cock");
 
             // The two wheels, one hinge each at the sides.
             List<Rigidbody> wheels = new List<Rigidbody>();
@@ -262,9 +262,9 @@ namespace Belvodex.Maxim {
                 wheel.transform.SetParent(root.transform, false);
                 wheel.transform.localPosition = new Vector3(side * Wheel.x,
                     Wheel.y, Wheel.z);
-                Rigidbody wheel_body = wheel.AddComponent<Rigidbody>();
-                wheel_body.mass = WheelMass;
-                wheel_body.interpolation = RigidbodyInterpolation.Interpolate;
+                Rigidbody wheelBody = wheel.AddComponent<Rigidbody>();
+                wheelBody.mass = WheelMass;
+                wheelBody.interpolation = RigidbodyInterpolation.Interpolate;
                 wheel.AddComponent<SphereCollider>().radius = WheelRadius;
                 wheel.AddComponent<Inert>();
                 HingeJoint hinge = wheel.AddComponent<HingeJoint>();
@@ -273,7 +273,7 @@ namespace Belvodex.Maxim {
                 Part(wheel.transform, "maxim_wheel", Vector3.zero,
                     side < 0f ? Quaternion.Euler(0f, 180f, 0f) : Quaternion.identity,
                     materials);
-                wheels.Add(wheel_body);
+                wheels.Add(wheelBody);
             }
 
             // The trail with its attach point where the hands take
@@ -530,10 +530,10 @@ namespace Belvodex.Maxim {
                     + "the maxim gun is not buildable");
                 return;
             }
-            Piece shell = prefab.GetComponent<Piece>();
+            Piece piece = prefab.GetComponent<Piece>();
             // The forge is looked up among the hammer's own pieces. If it is missing, the station
             // stays null.
-            shell.m_craftingStation = table.m_pieces
+            piece.m_craftingStation = table.m_pieces
                 .Select(p => p.GetComponent<CraftingStation>())
                 .FirstOrDefault(s => s != null && s.name == "forge");
             // The round may not exist yet if the scene built nothing. It is made here and handed
@@ -541,7 +541,7 @@ namespace Belvodex.Maxim {
             if (Ammo.Item == null && Ammo.Ensure(db.m_items, holder.transform,
                     looks, Scale) != null && ZNetScene.instance != null)
                 MaximPlugin.Host.AddPrefabs(ZNetScene.instance, new[] { Ammo.Item });
-            Ammo.Register(db, shell.m_craftingStation);
+            Ammo.Register(db, piece.m_craftingStation);
             EnsureDent(db);
             // The cost from the settings; an item that is not in the
             // game is left out with a log note.
@@ -556,12 +556,12 @@ namespace Belvodex.Maxim {
                 }
                 cost.Add(new Piece.Requirement { m_resItem = drop, m_amount = amount, m_recover = true });
             }
-            shell.m_resources = cost.ToArray();
+            piece.m_resources = cost.ToArray();
             // Awake and CopyOtherDB both come here, so the gun is added only once.
             if (!table.m_pieces.Contains(prefab))
                 table.m_pieces.Add(prefab);
             MaximPlugin.Log.LogInfo("maxim gun on the hammer, station "
-                + (shell.m_craftingStation != null ? shell.m_craftingStation.name : "none"));
+                + (piece.m_craftingStation != null ? piece.m_craftingStation.name : "none"));
             // The build menu of the local player is refreshed so that
             // the gun shows at once.
             Player me = Player.m_localPlayer;
