@@ -466,11 +466,10 @@ namespace Belvodex.Maxim {
                 return null;
             }
             MaximPlugin.Log.LogInfo("maxim tracers drawn with " + shader.name);
-            Material tracer = new Material(shader) {
+            return new Material(shader) {
                 name = "maxim tracer",
                 color = color,
             };
-            return tracer;
         }
 
         // An extra speaker of the piece.
